@@ -168,7 +168,10 @@ namespace ZalvaNex.Installer
 
                     var relative = entry.FullName.Replace('/', Path.DirectorySeparatorChar);
                     var destPath = Path.Combine(installDir, relative);
-                    var fullInstall = Path.GetFullPath(installDir);
+                    // Ends with a separator, so a sibling folder such as "<dir>_x" does not pass as
+                    // inside the install folder.
+                    var fullInstall = Path.GetFullPath(installDir).TrimEnd(Path.DirectorySeparatorChar)
+                                      + Path.DirectorySeparatorChar;
                     // Zip-slip guard: entries whose full path falls outside the install folder,
                     // for example through "..", are skipped.
                     if (!Path.GetFullPath(destPath).StartsWith(fullInstall,

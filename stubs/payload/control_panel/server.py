@@ -1,0 +1,1 @@
+# stand-in: placeholder for the control panel server
