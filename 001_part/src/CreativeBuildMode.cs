@@ -78,7 +78,7 @@ public static class CreativeBuildMode
                         var post = new HarmonyMethod(AccessTools.Method(typeof(CreativeBuildMode), "Post_ContainsIngredients"));
                         // Postfix only, so the original check still runs and its result is
                         // overwritten afterwards.
-                        harmony.Patch(containsMethod, null, post, null, null, null);
+                        harmony.Patch(containsMethod, null, post, null, null);
                         Debug.Log("[CreativeBuild] แพตช์ Recipe.ContainsIngredients สำเร็จ");
                     } else {
                         Debug.LogWarning("[CreativeBuild] ไม่พบเมธอด Recipe.ContainsIngredients");
@@ -97,7 +97,7 @@ public static class CreativeBuildMode
                     var calcMaxMethod = AccessTools.Method(recipeCraftCountType, "calcMaxCraftable");
                     if (calcMaxMethod != null) {
                         var post = new HarmonyMethod(AccessTools.Method(typeof(CreativeBuildMode), "Post_CalcMaxCraftable"));
-                        harmony.Patch(calcMaxMethod, null, post, null, null, null);
+                        harmony.Patch(calcMaxMethod, null, post, null, null);
                         FreeCraftingBound = true;
                         Debug.Log("[CreativeBuild] แพตช์ XUiC_RecipeCraftCount.calcMaxCraftable สำเร็จ");
                     } else {
@@ -121,7 +121,7 @@ public static class CreativeBuildMode
                         var pre = new HarmonyMethod(AccessTools.Method(typeof(CreativeBuildMode), "Pre_RemoveItems"));
                         // Registered as a prefix because it must run before the original and be
                         // able to skip it.
-                        harmony.Patch(removeItemsMethod, pre, null, null, null, null);
+                        harmony.Patch(removeItemsMethod, pre, null, null, null);
                         FreeCraftingBound = true;
                         Debug.Log("[CreativeBuild] แพตช์ XUiM_PlayerInventory.RemoveItems สำเร็จ");
                     } else {
@@ -141,7 +141,7 @@ public static class CreativeBuildMode
                     var getOneItemCraftTimeMethod = AccessTools.Method(recipeStackType, "GetOneItemCraftTime");
                     if (getOneItemCraftTimeMethod != null) {
                         var post = new HarmonyMethod(AccessTools.Method(typeof(CreativeBuildMode), "Post_GetOneItemCraftTime"));
-                        harmony.Patch(getOneItemCraftTimeMethod, null, post, null, null, null);
+                        harmony.Patch(getOneItemCraftTimeMethod, null, post, null, null);
                         InstantCraftingBound = true;
                         Debug.Log("[CreativeBuild] แพตช์ XUiC_RecipeStack.GetOneItemCraftTime สำเร็จ");
                     } else {
@@ -161,7 +161,7 @@ public static class CreativeBuildMode
                     var hasItemsMethod = AccessTools.Method(itemActionEntryCraftType, "hasItems");
                     if (hasItemsMethod != null) {
                         var post = new HarmonyMethod(AccessTools.Method(typeof(CreativeBuildMode), "Post_HasItems"));
-                        harmony.Patch(hasItemsMethod, null, post, null, null, null);
+                        harmony.Patch(hasItemsMethod, null, post, null, null);
                         Debug.Log("[CreativeBuild] แพตช์ ItemActionEntryCraft.hasItems สำเร็จ");
                     } else {
                         Debug.LogWarning("[CreativeBuild] ไม่พบเมธอด ItemActionEntryCraft.hasItems");
@@ -180,7 +180,7 @@ public static class CreativeBuildMode
                     var reqValidMethod = AccessTools.Method(windowGroupType, "CraftingRequirementsValid");
                     if (reqValidMethod != null) {
                         var post = new HarmonyMethod(AccessTools.Method(typeof(CreativeBuildMode), "Post_CraftingRequirementsValid"));
-                        harmony.Patch(reqValidMethod, null, post, null, null, null);
+                        harmony.Patch(reqValidMethod, null, post, null, null);
                         Debug.Log("[CreativeBuild] แพตช์ XUiC_CraftingWindowGroup.CraftingRequirementsValid สำเร็จ");
                     } else {
                         Debug.LogWarning("[CreativeBuild] ไม่พบเมธอด XUiC_CraftingWindowGroup.CraftingRequirementsValid");
@@ -208,7 +208,7 @@ public static class CreativeBuildMode
                         fieldOneItemCraftTime = AccessTools.Field(recipeStackType, "oneItemCraftTime");
 
                         var pre = new HarmonyMethod(AccessTools.Method(typeof(CreativeBuildMode), "Pre_RecipeStackUpdate"));
-                        harmony.Patch(updateMethod, pre, null, null, null, null);
+                        harmony.Patch(updateMethod, pre, null, null, null);
                         Debug.Log("[CreativeBuild] แพตช์ XUiC_RecipeStack.Update สำเร็จ");
                     } else {
                         Debug.LogWarning("[CreativeBuild] ไม่พบเมธอด XUiC_RecipeStack.Update");

@@ -493,6 +493,29 @@ public static class GoreControl
         RememberParticle(_pe);
     }
 
+    // Postfix ของ SpawnParticleEffect: ย้อมอนุภาคเลือดที่เพิ่งเกิดเป็น bloodColor ขณะเปิดเลือดชมพู
+    public static void Post_SpawnParticle(ParticleEffect _pe, Transform __result)
+    {
+        try
+        {
+            if (!bloodpinkOn || __result == null || !IsBloodParticle(_pe)) return;
+            ParticleSystem[] systems = __result.GetComponentsInChildren<ParticleSystem>(true);
+            for (int i = 0; i < systems.Length; i++)
+            {
+                // MainModule is a handle: setting startColor on this copy changes the system itself.
+                ParticleSystem.MainModule main = systems[i].main;
+                main.startColor = bloodColor;
+            }
+        }
+        catch (Exception e)
+        {
+            // Only the first 3 failures are logged, so a fault on every spawn does not flood the
+            // log; the game's spawn is never interrupted.
+            colorErrorCount++;
+            if (colorErrorCount <= 3) Debug.LogWarning("[GoreControl] ย้อมสีเลือดไม่สำเร็จ: " + e.Message);
+        }
+    }
+
     private static bool IsBloodParticle(ParticleEffect pe)
     {
         try

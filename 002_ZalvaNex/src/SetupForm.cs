@@ -10,8 +10,8 @@ public class SetupForm : Form
 {
     private readonly TextBox _folder = new() { Left = 20, Top = 50, Width = 440 };
     private readonly Label _mode = new() { Left = 20, Top = 80, Width = 440 };
-    private readonly RadioButton _thai = new() { Text = "ภาษาไทย", Left = 20, Top = 110, Checked = true };
-    private readonly RadioButton _english = new() { Text = "English", Left = 140, Top = 110 };
+    private readonly RadioButton _thai = new() { Text = "ภาษาไทย", Left = 20, Top = 110, AutoSize = true, Checked = true };
+    private readonly RadioButton _english = new() { Text = "English", Left = 140, Top = 110, AutoSize = true };
     private readonly Button _install = new() { Text = "ติดตั้ง", Left = 360, Top = 140, Width = 100 };
     private readonly ProgressBar _progress = new() { Left = 20, Top = 180, Width = 440 };
     private readonly Label _status = new() { Left = 20, Top = 210, Width = 440, Text = "พร้อมติดตั้ง" };
