@@ -48,7 +48,7 @@ public class SetupForm : Form
         var engine = new InstallEngine(assembly.GetName().Version?.ToString() ?? "", buildDate);
         var progress = new Progress<(int percent, string message)>(p =>
         {
-            _progress.Value = Math.Max(0, Math.Min(100, p.percent));
+            _progress.Value = p.percent;
             _status.Text = p.message;
         });
 
