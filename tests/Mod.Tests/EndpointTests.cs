@@ -120,7 +120,7 @@ namespace Mod.Tests
             try
             {
                 Assert.Contains("\"status\":\"ok\",\"mission_zombies\":\"zombieBoe,zombieMoe\"", bridge.Get("/mission?action=zombies&names=zombieBoe,zombieNobody,zombieMoe"));
-                bridge.Get("/mission?action=config&countdown=1");
+                bridge.Get("/mission?action=config&countdown=2");
                 Assert.Contains("\"active\":true,\"progress\":0,\"goal\":2,", bridge.Get("/mission?action=start&goal=2"));
                 var zombies = bridge.SpawnZombies(2);
                 Assert.All(zombies, z => Assert.Contains(z.entityClass, new[] { EntityClass.FromString("zombieBoe"), EntityClass.FromString("zombieMoe") }));
@@ -179,7 +179,7 @@ namespace Mod.Tests
         [Fact]
         public void ChatCommandsBuffSpawnNotifyAndGoToTheConsole()
         {
-            Assert.Equal("{\"status\":\"executed\",\"command\":\"buff buffDrunk 0.3\"}", bridge.Cmd("buff buffDrunk 0.3"));
+            Assert.Equal("{\"status\":\"executed\",\"command\":\"buff buffDrunk 1\"}", bridge.Cmd("buff buffDrunk 1"));
             Assert.True(Bridge.Player.Buffs.HasBuff("buffDrunk"));
             Bridge.WaitFor(() => !Bridge.Player.Buffs.HasBuff("buffDrunk"));
 

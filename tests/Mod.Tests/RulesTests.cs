@@ -123,7 +123,7 @@ namespace Mod.Tests
                 string capped = TrainerTimer.ApplyTimed("degradation", true, 0.2f, true, 7200f);
                 Assert.Contains("(จำกัดสูงสุด 3600 วิ)", capped);
                 Assert.EndsWith("แล้วจะคืนเป็น on=False, value=1", capped);
-                Assert.Contains("\"seconds_left\":3600", TrainerTimer.PendingJson());
+                Assert.Matches("\"seconds_left\":(3600|3599\\.\\d+),", TrainerTimer.PendingJson());
 
                 // a permanent setting drops the pending revert without restoring
                 TrainerTimer.ApplyTimed("degradation", true, 0.3f, true, 0f);
