@@ -12,7 +12,7 @@ public class SetupForm : Form
     private readonly Label _mode = new() { Left = 20, Top = 80, Width = 440 };
     private readonly RadioButton _thai = new() { Text = "ภาษาไทย", Left = 20, Top = 110, AutoSize = true, Checked = true };
     private readonly RadioButton _english = new() { Text = "English", Left = 140, Top = 110, AutoSize = true };
-    private readonly Button _install = new() { Text = "ติดตั้ง", Left = 360, Top = 140, Width = 100 };
+    private readonly Button _install = new() { Text = "ติดตั้ง", Left = 360, Top = 140, Width = 100, Height = 28 };
     private readonly ProgressBar _progress = new() { Left = 20, Top = 180, Width = 440 };
     private readonly Label _status = new() { Left = 20, Top = 210, Width = 440, Text = "พร้อมติดตั้ง" };
 
@@ -69,10 +69,11 @@ public class SetupForm : Form
         catch (Exception ex)
         {
             summary = "ติดตั้งไม่สำเร็จ: " + ex.Message;
-            _status.Text = summary;
             icon = MessageBoxIcon.Error;
         }
         MessageBox.Show(this, summary, Text, MessageBoxButtons.OK, icon);
+        // ตั้งข้อความผิดพลาดหลังปิดกล่อง: รายงานความคืบหน้าที่มาช้าจะไม่ทับอีก
+        if (icon == MessageBoxIcon.Error) _status.Text = summary;
         _install.Enabled = _folder.Enabled = true;
         ShowMode();
     }
