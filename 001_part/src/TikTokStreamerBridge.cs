@@ -93,7 +93,8 @@ public partial class TikTokStreamerBridge : IModApi
     // ถอดบัฟ + ปิด GodMode ของผู้เล่นเป้าหมายบน main thread แล้วปิด screen effect ที่ตรงกับชื่อบัฟ (เฉพาะผู้เล่นในเครื่อง)
     private static void QueueAutoRemoveBuffs(int targetEntityId, string[] targetBuffs, bool isLocal, string buffName)
     {
-        ThreadManager.AddSingleTaskMainThread("TikTokDebuff", new ThreadManager.MainThreadTaskFunctionDelegate(delegate (object pTask)
+        // ชื่องานไม่ซ้ำกัน: บัฟหลายตัวที่หมดเวลาในเฟรมเดียวกันต้องถูกถอดครบทุกตัว
+        ThreadManager.AddSingleTaskMainThread("TikTokDebuff" + Guid.NewGuid().ToString("N"), new ThreadManager.MainThreadTaskFunctionDelegate(delegate (object pTask)
         {
             try
             {
@@ -288,7 +289,17 @@ public partial class TikTokStreamerBridge : IModApi
             HttpListenerRequest request = context.Request;
             HttpListenerResponse response = context.Response;
 
-            // ตั้ง CORS header อย่างเดียว (สำหรับทดสอบตรงจาก browser) — ไม่ echo Origin เอง (เสี่ยง: ใครเยี่ยม browser → ยิง/อ่านสถานะเกมได้)
+            // คำขอจากหน้าเว็บที่ไม่ใช่เครื่องนี้ (Origin ไม่ใช่ localhost) ปฏิเสธ — กันเว็บที่สตรีมเมอร์เปิดอยู่ยิงคำสั่ง/อ่านสถานะเกม
+            string origin = request.Headers["Origin"];
+            Uri originUri;
+            if (!string.IsNullOrEmpty(origin) && !(Uri.TryCreate(origin, UriKind.Absolute, out originUri) && originUri.IsLoopback))
+            {
+                response.StatusCode = 403;
+                response.Close();
+                return;
+            }
+
+            // ตั้ง CORS header อย่างเดียว (สำหรับทดสอบจาก browser บนเครื่องนี้) — เว็บอื่นถูกปฏิเสธด้านบนแล้ว
             response.AddHeader("Access-Control-Allow-Origin", "*");
             response.AddHeader("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
             response.AddHeader("Access-Control-Allow-Headers", "*");
@@ -653,9 +664,13 @@ public partial class TikTokStreamerBridge : IModApi
 
                 try
                 {
-                    if (Time.unscaledDeltaTime > 0.0001f)
+                    // Time ของ Unity อ่านได้เฉพาะบน main thread — ให้ main thread อ่านแล้วรอสูงสุด 500 ms
+                    float deltaTime = 0f;
+                    ManualResetEvent fpsRead = new ManualResetEvent(false);
+                    ThreadManager.AddSingleTaskMainThread("TikTokFps", delegate (object p) { deltaTime = Time.unscaledDeltaTime; fpsRead.Set(); }, null);
+                    if (fpsRead.WaitOne(500) && deltaTime > 0.0001f)
                     {
-                        fps = (int)(1.0f / Time.unscaledDeltaTime);
+                        fps = (int)(1.0f / deltaTime);
                     }
                 }
                 catch (Exception) { }
@@ -679,7 +694,8 @@ public partial class TikTokStreamerBridge : IModApi
                 ThreadManager.MainThreadTaskFunctionDelegate mainThreadTask = delegate (object pTask) {
                     ChatCommandHandler.Execute(cmd);
                 };
-                string taskId = "TikTokCmd";
+                // ชื่องานไม่ซ้ำกัน: คำสั่งหลายคำสั่งในเฟรมเดียวกัน (ของขวัญรัวๆ) ต้องรันครบทุกคำสั่ง
+                string taskId = "TikTokCmd" + Guid.NewGuid().ToString("N");
                 ThreadManager.AddSingleTaskMainThread(taskId, mainThreadTask, null);
 
                 jsonResponse = "{\"status\":\"executed\",\"command\":\"" + cmd.Replace("\"", "\\\"") + "\"}";

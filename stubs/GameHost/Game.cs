@@ -173,16 +173,18 @@ public static class ThreadManager
 {
     public delegate void MainThreadTaskFunctionDelegate(object _parameter);
 
-    static readonly Queue<Action> tasks = new Queue<Action>();
+    static readonly Queue<KeyValuePair<string, Action>> tasks = new Queue<KeyValuePair<string, Action>>();
+    static readonly HashSet<string> waiting = new HashSet<string>();
 
     public static void AddSingleTaskMainThread(string _name, MainThreadTaskFunctionDelegate _func, object _parameter)
     {
-        lock (tasks) tasks.Enqueue(() => _func(_parameter));
+        AddSingleTaskMainThread(_name, () => _func(_parameter));
     }
 
+    /// <summary>A single task per name: while one of that name waits to run, another is dropped.</summary>
     public static void AddSingleTaskMainThread(string _name, Action _func)
     {
-        lock (tasks) tasks.Enqueue(_func);
+        lock (tasks) if (waiting.Add(_name)) tasks.Enqueue(new KeyValuePair<string, Action>(_name, _func));
     }
 
     /// <summary>Runs the queued tasks in the order queued; called by the host's main loop.</summary>
@@ -190,13 +192,14 @@ public static class ThreadManager
     {
         while (true)
         {
-            Action task;
+            KeyValuePair<string, Action> task;
             lock (tasks)
             {
                 if (tasks.Count == 0) return;
                 task = tasks.Dequeue();
+                waiting.Remove(task.Key);
             }
-            try { task(); }
+            try { task.Value(); }
             catch (Exception e) { Debug.LogError("Main thread task failed: " + e); }
         }
     }

@@ -18,6 +18,18 @@ namespace Mod.Tests
             string diag = bridge.Get("/diag");
             Assert.StartsWith("{\"status\":\"ok\",\"req_started\":", diag);
             Assert.Contains("\"pending_buff_timers\":", diag);
+
+            // a page of another site is refused; one served from this machine is not
+            using (var web = new System.Net.WebClient())
+            {
+                web.Headers["Origin"] = "https://example.com";
+                var refused = Assert.Throws<System.Net.WebException>(() => web.DownloadString("http://127.0.0.1:8081/?cmd=notify%20fromsite"));
+                Assert.Equal(System.Net.HttpStatusCode.Forbidden, ((System.Net.HttpWebResponse)refused.Response).StatusCode);
+                web.Headers["Origin"] = "http://localhost:3000";
+                Assert.StartsWith("{\"status\":\"ready\"", web.DownloadString("http://127.0.0.1:8081/"));
+            }
+            Bridge.Flush();
+            Assert.DoesNotContain("fromsite", bridge.Log);
         }
 
         [Fact]
@@ -193,6 +205,21 @@ namespace Mod.Tests
             Assert.Contains("Chat (from 'Server'): hello chat", bridge.Log);
             bridge.Cmd("jump");
             Assert.Contains("Unknown command: jump", bridge.Log);
+
+            // gifts that land in one frame all act, and so do their buffs running out in one frame
+            var frame = new System.Threading.ManualResetEventSlim();
+            Action holdFrame = () => { frame.Reset(); ThreadManager.AddSingleTaskMainThread("hold", new Action(() => frame.Wait(5000))); };
+            holdFrame();
+            bridge.Get("/?cmd=buff%20buffDrunk%201");
+            bridge.Get("/?cmd=buff%20buffShowMe%201");
+            frame.Set();
+            Bridge.Flush();
+            Assert.True(Bridge.Player.Buffs.HasBuff("buffDrunk") && Bridge.Player.Buffs.HasBuff("buffShowMe"));
+            holdFrame();
+            System.Threading.Thread.Sleep(1500);
+            frame.Set();
+            Bridge.Flush();
+            Assert.False(Bridge.Player.Buffs.HasBuff("buffDrunk") || Bridge.Player.Buffs.HasBuff("buffShowMe"));
         }
 
         [Fact]
