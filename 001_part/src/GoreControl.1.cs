@@ -331,10 +331,10 @@ public static class GoreControl
         string censorOn = gorecensorOn ? "true" : "false";
         string censorBound_ = censorBound ? "true" : "false";
         // The JSON is built by hand, so every value placed inside quotes must not contain quotes
-        // or backslashes.
+        // or backslashes; the hiding list holds names the user typed, so it is escaped.
         string json = "{\"status\":\"ok\"";
         json += ",\"pink\":{\"on\":" + pinkOn + ",\"color\":\"" + bloodColorHex + "\",\"bound\":" + pinkBound_ + "}";
-        json += ",\"bloodscreen\":{\"on\":" + (bloodscreenOn ? "true" : "false") + ",\"bound\":" + (bloodscreenBound ? "true" : "false") + ",\"hiding\":\"" + GetBloodScreenNamesCsv() + "\",\"seen\":\"" + SeenScreenEffectsCsv() + "\"}";
+        json += ",\"bloodscreen\":{\"on\":" + (bloodscreenOn ? "true" : "false") + ",\"bound\":" + (bloodscreenBound ? "true" : "false") + ",\"hiding\":\"" + GetBloodScreenNamesCsv().Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\"seen\":\"" + SeenScreenEffectsCsv() + "\"}";
         json += ",\"censor\":{\"on\":" + censorOn + ",\"bound\":" + censorBound_ + "}";
         json += ",\"blood_ids\":\"" + BloodIdsCsv() + "\"";
         json += ",\"particles_seen\":\"" + SeenParticlesCsv() + "\"";

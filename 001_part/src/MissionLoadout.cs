@@ -111,6 +111,8 @@ public static class MissionLoadout
                 // Clearing the counts makes StatusJson report -1 for each slot until the first
                 // pass finishes.
                 lastSlotCounts.Clear();
+                // ช่อง 1 กลับเป็น AK-47 ทุกครั้งที่เริ่ม (RandomGun เปลี่ยนปืนที่ top-up เติมไว้)
+                loadoutSlots[0].itemName = "gunMGT1AK47";
                 // First apply immediately
                 ApplyLoadout();
                 // Then start timer for recurring top-up
@@ -249,6 +251,8 @@ public static class MissionLoadout
                             var stack = new ItemStack(item, 1);
                             player.inventory.SetItem(0, stack);
                             player.inventory.SetHoldingItemIdx(0);
+                            // top-up เติมปืนใหม่นี้ในช่อง 1 แทน AK-47 (ไม่งั้นรอบถัดไปเปลี่ยนกลับ)
+                            lock (gate) { loadoutSlots[0].itemName = finalGun; }
                             Debug.Log($"[MissionLoadout] สุ่มปืนใหม่: {finalGun}");
                         }
                         else
@@ -265,14 +269,15 @@ public static class MissionLoadout
             // Return message with Thai gun name if available
             string gunName = finalGun;
             // Order matters because names are matched by substring. "AK47", "M60" and
-            // "SniperRifle" must be tested before the generic "Shotgun" and "Rifle" checks.
+            // "SniperRifle" must be tested before the generic "Shotgun" and "Rifle" checks, and
+            // "SMG" before "Handgun" (gunHandgunT3SMG5).
             if (finalGun.Contains("AK47")) gunName = "AK-47";
             else if (finalGun.Contains("M60")) gunName = "M60";
             else if (finalGun.Contains("SniperRifle")) gunName = "ปืนซุ่มยิง";
             else if (finalGun.Contains("Shotgun")) gunName = "ปืนลูกซอง";
+            else if (finalGun.Contains("SMG")) gunName = "ปืนกลมือ";
             else if (finalGun.Contains("Pistol") || finalGun.Contains("Handgun")) gunName = "ปืนพก";
             else if (finalGun.Contains("Rifle")) gunName = "ปืนไรเฟิล";
-            else if (finalGun.Contains("SMG")) gunName = "ปืนกลมือ";
             else if (finalGun.Contains("TacticalAR")) gunName = "ปืนจู่โจม";
             return $"สุ่มปืนใหม่: {gunName} ({finalGun})";
         }
@@ -355,8 +360,8 @@ public static class MissionLoadout
                         // Used a kit (count went down) -> clear injuries now
                         CureAllInjuries(player);
                     }
-                    // This baseline is saved before the refill below, so the next tick compares
-                    // against the pre-refill count.
+                    // Baseline for now; once the refill below has run it becomes the refilled
+                    // count, so a kit used right after a refill is seen on the next tick.
                     lastFirstAidCount = kitNow;
                 }
                 catch (Exception) { }
@@ -423,6 +428,9 @@ public static class MissionLoadout
                         newCounts[slot.slotIndex] = -1; // unknown
                     }
                 }
+                // The kit count after this tick's refill is the next tick's baseline.
+                int kitAfter;
+                if (newCounts.TryGetValue(3, out kitAfter) && kitAfter >= 0) lastFirstAidCount = kitAfter;
                 // Update state
                 lock (gate)
                 {

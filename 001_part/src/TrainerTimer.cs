@@ -61,6 +61,10 @@ public static class TrainerTimer
             {
                 pr = pending[feature];
                 pr.timer.Dispose();
+                // A new entry with the same saved state, so a callback of the old timer that is
+                // already waiting for the lock does not find it and revert the new setting.
+                pr = new PendingRevert { featureName = pr.featureName, prevOn = pr.prevOn, prevValue = pr.prevValue, hadValue = pr.hadValue };
+                pending[feature] = pr;
             }
             else
             {
@@ -85,7 +89,7 @@ public static class TrainerTimer
             // Sub-millisecond fractions are truncated, e.g. 2.5 s gives 2500 ms, and a period of
             // Infinite makes the timer fire once.
             int dueMs = (int)(capped * 1000f);
-            pr.timer = new Timer(OnExpire, feature, dueMs, Timeout.Infinite);
+            pr.timer = new Timer(OnExpire, pr, dueMs, Timeout.Infinite);
             pr.expiresAtUtc = DateTime.UtcNow.AddSeconds(capped);
 
             string prevDesc = pr.hadValue
@@ -103,13 +107,15 @@ public static class TrainerTimer
     {
         try
         {
-            string feature = (string)state;
+            PendingRevert mine = (PendingRevert)state;
+            string feature = mine.featureName;
             PendingRevert ent;
             lock (gate)
             {
                 // The entry is missing when Cancel or CancelAll already reverted this feature, and
-                // returning here keeps the revert from running twice.
-                if (!pending.ContainsKey(feature)) return;
+                // another entry stands when the timed change was restarted or applied again; in
+                // both cases returning here keeps this stale timer from reverting anything.
+                if (!pending.ContainsKey(feature) || pending[feature] != mine) return;
                 ent = pending[feature];
                 pending.Remove(feature);
             }

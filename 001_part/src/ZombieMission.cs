@@ -81,7 +81,8 @@ public static class ZombieMission
             if (newGoal <= 0) newGoal = 1000;
             if (newGoal > goalCap) newGoal = goalCap;
             goal = newGoal;
-            // Only Start sets baseGoal, and CompleteWin resets goal to it.
+            // Start sets baseGoal, Configure lowers it under a smaller goalCap, and CompleteWin
+            // resets goal to it.
             baseGoal = newGoal;
             progress = 0;
             missionActive = true;
@@ -243,8 +244,9 @@ public static class ZombieMission
                 if (newGoalCap < 1) newGoalCap = 1;
                 if (newGoalCap > 100000) newGoalCap = 100000;
                 goalCap = newGoalCap;
-                // ถ้าเป้าเกินใหม่ ให้ลดลงให้อยู่ในช่วง
+                // ถ้าเป้าเกินใหม่ ให้ลดลงให้อยู่ในช่วง (รวมค่าฐานที่จบวินจะรีเซ็ตกลับไป)
                 if (goal > goalCap) goal = goalCap;
+                if (baseGoal > goalCap) baseGoal = goalCap;
             }
             if (newZombieCap >= 0)
             {
@@ -678,7 +680,7 @@ public static class ZombieMission
             else
             {
                 // เปิดอยู่แล้ว — ไม่แตะ และไม่กันเพิร์คใดๆ ของคนเล่น
-                skillsTurnedOnByMission = false;
+                // คง flag เดิม: ถ้า Start ครั้งก่อนเป็นคนเปิด Stop ยังต้องปิดคืน
                 UnityEngine.Debug.Log("[ZombieMission] ปลดล็อกทักษะเปิดอยู่แล้ว ไม่แตะ และไม่กันเพิร์ค");
             }
         }
@@ -701,7 +703,7 @@ public static class ZombieMission
             }
             else
             {
-                degradationTurnedOnByMission = false;
+                // คง flag เดิม: ถ้า Start ครั้งก่อนเป็นคนเปิด Stop ยังต้องปิดคืน
             }
         }
         catch (Exception e)

@@ -46,6 +46,9 @@ namespace Mod.Tests
                 string won = ZombieMission.AddProgress(50);
                 Assert.Contains("\"progress\":0,\"goal\":100,", won);
                 Assert.Contains("\"countdown_active\":false", won);
+                // a win after the cap was lowered under the base goal keeps the goal under the cap
+                ZombieMission.Configure(50, -1, -1, -1, -1, -1, -1, -1);
+                Assert.Contains("\"progress\":0,\"goal\":50,", ZombieMission.AddProgress(50));
             }
             finally { ZombieMission.Stop(); Defaults(); }
         }
@@ -104,6 +107,14 @@ namespace Mod.Tests
                 Assert.Equal(5, healing.CalculatedLevel(Bridge.Player));
                 ZombieMission.Stop();
                 Assert.True(UnlockAllSkills.IsEnabled);
+
+                // a second Start while running leaves Stop still turning off what the first turned on
+                UnlockAllSkills.SetEnabled(false);
+                ZombieMission.Start(1000);
+                ZombieMission.Start(1000);
+                ZombieMission.Stop();
+                Assert.False(UnlockAllSkills.IsEnabled);
+                Assert.Contains("\"degradation\":{\"on\":false,", Trainer.StatusJson());
             }
             finally { ZombieMission.Stop(); UnlockAllSkills.SetEnabled(false); Trainer.SetValue("degradation", 1f); }
         }
@@ -178,6 +189,16 @@ namespace Mod.Tests
                 Assert.True(Bridge.Player.Buffs.HasBuff("buffShowMe"));
                 Assert.Equal("medicalBandage", inventory.GetItem(1).itemValue.ItemClass.GetItemName());
                 Assert.Equal(20, inventory.GetItem(1).count);
+
+                // a kit used right after a refill cures too, and a random gun outlasts the top-up
+                string gun = MissionLoadout.RandomGun().Split('(', ')')[1];
+                Bridge.Flush();
+                Bridge.Player.Buffs.AddBuff("buffInjuryBleeding");
+                inventory.GetItem(3).count = 19;
+                Bridge.WaitFor(() => inventory.GetItem(3).count == 20, 8000);
+                Bridge.Flush();
+                Assert.False(Bridge.Player.Buffs.HasBuff("buffInjuryBleeding"));
+                Assert.Equal(gun, inventory.GetItem(0).itemValue.ItemClass.GetItemName());
             }
             finally { MissionLoadout.End(); Bridge.Player.Buffs.RemoveBuff("buffShowMe", -1, false); }
         }
