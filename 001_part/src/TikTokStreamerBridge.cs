@@ -667,7 +667,7 @@ public partial class TikTokStreamerBridge : IModApi
                     // Time ของ Unity อ่านได้เฉพาะบน main thread — ให้ main thread อ่านแล้วรอสูงสุด 500 ms
                     float deltaTime = 0f;
                     ManualResetEvent fpsRead = new ManualResetEvent(false);
-                    ThreadManager.AddSingleTaskMainThread("TikTokFps", delegate (object p) { deltaTime = Time.unscaledDeltaTime; fpsRead.Set(); }, null);
+                    ThreadManager.AddSingleTaskMainThread("TikTokFps" + Guid.NewGuid().ToString("N"), delegate (object p) { deltaTime = Time.unscaledDeltaTime; fpsRead.Set(); }, null);
                     if (fpsRead.WaitOne(500) && deltaTime > 0.0001f)
                     {
                         fps = (int)(1.0f / deltaTime);

@@ -568,8 +568,8 @@ public static class ZombieMission
         if (goal != baseGoal)
         {
             UnityEngine.Debug.Log("[ZombieMission] จบวิน เป้ากลับจาก " + goal + " เป็นค่าฐาน " + baseGoal);
-            // Goal returns to the value Start set, so AddGoal changes last only until the next
-            // win.
+            // Goal returns to the base goal (set by Start, lowered by a smaller goalCap), so
+            // AddGoal changes last only until the next win.
             goal = baseGoal;
         }
 
