@@ -218,8 +218,7 @@ namespace Mod.Tests
             holdFrame();
             System.Threading.Thread.Sleep(1500);
             frame.Set();
-            Bridge.Flush();
-            Assert.False(Bridge.Player.Buffs.HasBuff("buffDrunk") || Bridge.Player.Buffs.HasBuff("buffShowMe"));
+            Bridge.WaitFor(() => !Bridge.Player.Buffs.HasBuff("buffDrunk") && !Bridge.Player.Buffs.HasBuff("buffShowMe"));
         }
 
         [Fact]
