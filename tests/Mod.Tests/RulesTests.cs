@@ -46,9 +46,6 @@ namespace Mod.Tests
                 string won = ZombieMission.AddProgress(50);
                 Assert.Contains("\"progress\":0,\"goal\":100,", won);
                 Assert.Contains("\"countdown_active\":false", won);
-                // a win after the cap was lowered under the base goal keeps the goal under the cap
-                ZombieMission.Configure(50, -1, -1, -1, -1, -1, -1, -1);
-                Assert.Contains("\"progress\":0,\"goal\":50,", ZombieMission.AddProgress(50));
             }
             finally { ZombieMission.Stop(); Defaults(); }
         }

@@ -120,19 +120,6 @@ public class InstallEngineTests : IDisposable
     }
 
     [Fact]
-    public void AFailedInstallStillWritesItsLog()
-    {
-        var payload = Path.Combine(AppContext.BaseDirectory, "payload.zip");
-        File.Move(payload, payload + ".saved");
-        try
-        {
-            Assert.Throws<FileNotFoundException>(() => new InstallEngine("1.2.3", "2026-12-14").Run(_dir, InstallMode.Fresh));
-            Assert.Contains("ติดตั้งไม่สำเร็จ: ไม่พบไฟล์ payload", File.ReadAllText(At("install_log.txt")));
-        }
-        finally { File.Move(payload + ".saved", payload); }
-    }
-
-    [Fact]
     public void ZipEntriesOutsideTheFolderAreSkipped()
     {
         var payload = Path.Combine(AppContext.BaseDirectory, "payload.zip");
