@@ -107,16 +107,14 @@ public static class TrainerTimer
     {
         try
         {
-            PendingRevert mine = (PendingRevert)state;
-            string feature = mine.featureName;
-            PendingRevert ent;
+            PendingRevert ent = (PendingRevert)state;
+            string feature = ent.featureName;
             lock (gate)
             {
                 // The entry is missing when Cancel or CancelAll already reverted this feature, and
                 // another entry stands when the timed change was restarted or applied again; in
                 // both cases returning here keeps this stale timer from reverting anything.
-                if (!pending.ContainsKey(feature) || pending[feature] != mine) return;
-                ent = pending[feature];
+                if (!pending.ContainsKey(feature) || pending[feature] != ent) return;
                 pending.Remove(feature);
             }
             if (ent.hadValue)
