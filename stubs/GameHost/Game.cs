@@ -1,4 +1,4 @@
-// Stand-in for the game that loads the 001_part mod (not rebuilt here): the world, its entities and
+// Stand-in for the game that loads the TikTokStreamerBridge mod (not rebuilt here): the world, its entities and
 // the managers, with only the members the mod calls, written from those callers.
 using System;
 using System.Collections.Generic;

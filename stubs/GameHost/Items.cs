@@ -1,4 +1,4 @@
-// Stand-in for the game's items, crafting, skills and the other types the 001_part mod patches by
+// Stand-in for the game's items, crafting, skills and the other types the TikTokStreamerBridge mod patches by
 // name: the method and parameter names its patches bind to, doing the plain work. Patched methods
 // are not inlined, so a patch reaches every caller.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the game's mod events, which the 001_part mod registers handlers with.
+// Stand-in for the game's mod events, which the TikTokStreamerBridge mod registers handlers with.
 using System.Collections.Generic;
 
 namespace ModEvents

@@ -1,4 +1,4 @@
-// Stand-in for the UnityEngine parts that the 001_part mod and the stand-in game use; not the engine.
+// Stand-in for the UnityEngine parts that the TikTokStreamerBridge mod and the stand-in game use; not the engine.
 using System;
 using System.Collections.Generic;
 
