@@ -138,7 +138,7 @@ namespace ZalvaNex.Installer
                         try { File.Copy(src, dst, overwrite: true); }
                         catch (Exception ex) { Warnings.Add($"ไม่สามารถสำรองไฟล์ {rel}: {ex.Message}"); }
                     }
-                    // F3.3 (batch2_f3_3b): presets/<id>/default_master.json ถูก ship ทับตอน update — สำรอง
+                    // presets/<id>/default_master.json ถูก ship ทับตอน update — สำรอง
                     // เป็น .before-update เสมอ ให้ผู้ใช้/dev/support กู้ layout เดิมได้ในภายหลัง
                     // (ไม่แตะ catalog — installer ไม่ parse JSON, ไปส่งผ่าน InstallPaths SSOT)
                     foreach (var rel in InstallPaths.ResolveBackupBeforeOverwrite(installDir))

@@ -28,7 +28,7 @@ public static class InstallPaths
         "control_panel/static/audio",
     };
 
-    /// <summary>F3.3/PR-D: files the payload ships whose user-visible content
+    /// <summary>Files the payload ships whose user-visible content
     /// must be DURABLE across update — a backup copy must always exist
     /// regardless of whether the install dir had a pre-existing version.
     /// Glob semantics: a single star naming one directory level.</summary>

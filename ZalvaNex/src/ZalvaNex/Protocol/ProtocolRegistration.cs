@@ -33,8 +33,8 @@ public sealed class ProtocolRegistryEntry
 }
 
 /// <summary>
-/// Pure derivation of the HKCU registry shape for the ZalvaNex URL protocol
-/// (F1.1, design ยืนยัน #2). No registry, process, or platform calls here — the
+/// Pure derivation of the HKCU registry shape for the ZalvaNex URL protocol.
+/// No registry, process, or platform calls here — the
 /// shell applies this.
 /// </summary>
 public static class ProtocolRegistration

@@ -1,7 +1,7 @@
 namespace ZalvaNex.Protocol;
 
 /// <summary>
-/// Pure ZalvaNex URL-protocol glue (F1.1, design ยืนยัน #2): the HKCU registry
+/// Pure ZalvaNex URL-protocol glue: the HKCU registry
 /// VALUES a normal desktop app registers so Windows launches our shell
 /// (`ZalvaNexShell.exe "zalvanex://open"`). URI construction only — no
 /// registry, process, or platform APIs here (those live in
