@@ -326,16 +326,12 @@ public static class GoreControl
 
     public static string StatusJson()
     {
-        string pinkOn = bloodpinkOn ? "true" : "false";
-        string pinkBound_ = pinkBound ? "true" : "false";
-        string censorOn = gorecensorOn ? "true" : "false";
-        string censorBound_ = censorBound ? "true" : "false";
         // The JSON is built by hand, so every value placed inside quotes must not contain quotes
         // or backslashes; the hiding list holds names the user typed, so it is escaped.
         string json = "{\"status\":\"ok\"";
-        json += ",\"pink\":{\"on\":" + pinkOn + ",\"color\":\"" + bloodColorHex + "\",\"bound\":" + pinkBound_ + "}";
+        json += ",\"pink\":{\"on\":" + (bloodpinkOn ? "true" : "false") + ",\"color\":\"" + bloodColorHex + "\",\"bound\":" + (pinkBound ? "true" : "false") + "}";
         json += ",\"bloodscreen\":{\"on\":" + (bloodscreenOn ? "true" : "false") + ",\"bound\":" + (bloodscreenBound ? "true" : "false") + ",\"hiding\":\"" + GetBloodScreenNamesCsv().Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\"seen\":\"" + SeenScreenEffectsCsv() + "\"}";
-        json += ",\"censor\":{\"on\":" + censorOn + ",\"bound\":" + censorBound_ + "}";
+        json += ",\"censor\":{\"on\":" + (gorecensorOn ? "true" : "false") + ",\"bound\":" + (censorBound ? "true" : "false") + "}";
         json += ",\"blood_ids\":\"" + BloodIdsCsv() + "\"";
         json += ",\"particles_seen\":\"" + SeenParticlesCsv() + "\"";
         // Forcing censorship affects only zombies spawned after it is turned on.
@@ -349,21 +345,21 @@ public static class GoreControl
         // ติดตั้งก่อน: ตัวปิดคราบเลือดบนจอ (ต้องได้แม้ try อื่นจะล้ม)
         try
         {
-            Type tse0 = AccessTools.TypeByName("ScreenEffects");
-            if (tse0 == null)
+            Type tSe = AccessTools.TypeByName("ScreenEffects");
+            if (tSe == null)
             {
                 Debug.LogWarning("[GoreControl] ไม่พบคลาส ScreenEffects ข้ามการปิดคราบเลือดบนจอ");
             }
             else
             {
-                MethodInfo ms0 = AccessTools.Method(tse0, "SetScreenEffect");
-                if (ms0 == null)
+                MethodInfo mSetEffect = AccessTools.Method(tSe, "SetScreenEffect");
+                if (mSetEffect == null)
                 {
                     Debug.LogWarning("[GoreControl] ไม่พบเมธอด SetScreenEffect ข้ามการปิดคราบเลือดบนจอ");
                 }
                 else
                 {
-                    harmony.Patch(ms0, prefix: new HarmonyMethod(AccessTools.Method(typeof(GoreControl), "Pre_SetScreenEffect")));
+                    harmony.Patch(mSetEffect, prefix: new HarmonyMethod(AccessTools.Method(typeof(GoreControl), "Pre_SetScreenEffect")));
                     bloodscreenBound = true;
                     Debug.Log("[GoreControl] ติดตั้งตัวปิดคราบเลือดบนจอแล้ว");
                 }

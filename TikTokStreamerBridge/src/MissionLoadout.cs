@@ -117,7 +117,7 @@ public static class MissionLoadout
                 ApplyLoadout();
                 // Then start timer for recurring top-up
                 // Set holding item to slot 0 (AK-47)
-                ThreadManager.AddSingleTaskMainThread("MissionLoadout_SetHolding", (ThreadManager.MainThreadTaskFunctionDelegate)((object _p) =>
+                ThreadManager.AddSingleTaskMainThread("MissionLoadout_SetHolding", (object _p) =>
                 {
                     try
                     {
@@ -131,7 +131,7 @@ public static class MissionLoadout
                     {
                         Debug.LogWarning($"[MissionLoadout] ไม่สามารถสั่งให้ถือช่อง 1: {ex.Message}");
                     }
-                }), null);
+                }, null);
                 // Disposing any previous timer means repeated Begin calls never leave two timers
                 // running.
                 if (topUpTimer != null)
@@ -181,7 +181,7 @@ public static class MissionLoadout
         {
             string currentGun = null;
             // First, find current gun synchronously (wait for task completion)
-            ThreadManager.AddSingleTaskMainThread("MissionLoadout_ReadCurrentGun", (ThreadManager.MainThreadTaskFunctionDelegate)((object _p) =>
+            ThreadManager.AddSingleTaskMainThread("MissionLoadout_ReadCurrentGun", (object _p) =>
             {
                 try
                 {
@@ -200,19 +200,19 @@ public static class MissionLoadout
                     }
                 }
                 catch { }
-            }), null);
+            }, null);
             // Wait for the task to complete (with timeout)
             ManualResetEvent waitHandle = new ManualResetEvent(false);
             // This task only sets the handle after the read task above has run, provided the
             // main-thread queue runs tasks in the order they were added.
-            ThreadManager.AddSingleTaskMainThread("MissionLoadout_ReadCurrentGun_Signal", (ThreadManager.MainThreadTaskFunctionDelegate)((object _p) =>
+            ThreadManager.AddSingleTaskMainThread("MissionLoadout_ReadCurrentGun_Signal", (object _p) =>
             {
                 try
                 {
                     waitHandle.Set();
                 }
                 catch (ObjectDisposedException) { }
-            }), null);
+            }, null);
             // If the wait times out, currentGun stays null, so the first candidate always counts
             // as different from the current gun. The handle is disposed right after the wait, so a
             // signal task that runs later hits ObjectDisposedException, which it ignores.
@@ -220,7 +220,7 @@ public static class MissionLoadout
             waitHandle.Dispose();
             // Random pick, different from current if possible
             System.Random rnd = new System.Random();
-            string pick = null;
+            string finalGun = null;
             // With 17 guns, all five draws repeat the current gun with odds of (1/17)^5, so the
             // fallback below almost never runs.
             for (int tries = 0; tries < 5; tries++)
@@ -228,17 +228,15 @@ public static class MissionLoadout
                 string candidate = allGuns[rnd.Next(allGuns.Length)];
                 if (candidate != currentGun)
                 {
-                    pick = candidate;
+                    finalGun = candidate;
                     break;
                 }
             }
-            if (pick == null)
+            if (finalGun == null)
             {
-                pick = allGuns[rnd.Next(allGuns.Length)]; // accept possible duplicate if can't find different
+                finalGun = allGuns[rnd.Next(allGuns.Length)]; // accept possible duplicate if can't find different
             }
-            // Capture pick for closure
-            string finalGun = pick;
-            ThreadManager.AddSingleTaskMainThread("MissionLoadout_ApplyRandomGun", (ThreadManager.MainThreadTaskFunctionDelegate)((object _p) =>
+            ThreadManager.AddSingleTaskMainThread("MissionLoadout_ApplyRandomGun", (object _p) =>
             {
                 try
                 {
@@ -265,7 +263,7 @@ public static class MissionLoadout
                 {
                     Debug.LogWarning($"[MissionLoadout] RandomGun apply error: {ex.Message}");
                 }
-            }), null);
+            }, null);
             // Return message with Thai gun name if available
             string gunName = finalGun;
             // Order matters because names are matched by substring. "AK47", "M60" and
@@ -323,7 +321,7 @@ public static class MissionLoadout
     // ========== INTERNAL ==========
     static void ApplyLoadout()
     {
-        ThreadManager.AddSingleTaskMainThread("MissionLoadout_Apply", (ThreadManager.MainThreadTaskFunctionDelegate)((object _p) =>
+        ThreadManager.AddSingleTaskMainThread("MissionLoadout_Apply", (object _p) =>
         {
             try
             {
@@ -332,7 +330,7 @@ public static class MissionLoadout
                 {
                     // Warns at most three times while the player or inventory is missing. A
                     // successful pass resets the counter.
-                    if (applyErrorCount < 3)
+                    if (applyErrorCount < maxErrorsBeforeWarn)
                     {
                         applyErrorCount++;
                         Debug.LogWarning("[MissionLoadout] ยังหาผู้เล่นหรือกระเป๋าไม่เจอ ข้ามรอบนี้");
@@ -455,7 +453,7 @@ public static class MissionLoadout
                     Debug.LogWarning($"[MissionLoadout] ApplyLoadout error: {ex.Message}");
                 }
             }
-        }), null);
+        }, null);
     }
     static void OnTopUp(object state)
     {

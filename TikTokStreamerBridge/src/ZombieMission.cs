@@ -331,7 +331,7 @@ public static class ZombieMission
                 long now = DateTime.UtcNow.Ticks;
                 long remainTicks = countdownEndsAtTicks - now;
                 if (remainTicks > 0)
-                    countdownRemaining = (double)remainTicks / (double)TimeSpan.TicksPerSecond;
+                    countdownRemaining = (double)remainTicks / TimeSpan.TicksPerSecond;
                 else
                     countdownRemaining = 0;
             }
@@ -387,14 +387,14 @@ public static class ZombieMission
         {
             // Resolved by name; if the type or method is missing, only a warning is logged and the
             // mission runs without unlimited ammo.
-            Type ITEMRANGED = AccessTools.TypeByName("ItemActionRanged");
-            if (ITEMRANGED != null)
+            Type itemRangedType = AccessTools.TypeByName("ItemActionRanged");
+            if (itemRangedType != null)
             {
-                var MI = AccessTools.Method(ITEMRANGED, "HasInfiniteAmmo");
-                if (MI != null)
+                var hasInfiniteAmmoMethod = AccessTools.Method(itemRangedType, "HasInfiniteAmmo");
+                if (hasInfiniteAmmoMethod != null)
                 {
                     harmony.Patch(
-                        original: MI,
+                        original: hasInfiniteAmmoMethod,
                         postfix: new HarmonyMethod(AccessTools.Method(typeof(ZombieMission), "Post_HasInfiniteAmmo"))
                     );
                     UnityEngine.Debug.Log("[ZombieMission] แพตช์ HasInfiniteAmmo สำเร็จ");
@@ -795,7 +795,7 @@ public static class ZombieMission
                             return;
 
                         Vector3 playerPos = player.GetPosition();
-                        int reagroCount = 0;
+                        int reaggroCount = 0;
                         int recycledCount = 0;
                         // Squared distance avoids a square root per zombie; e.g. recycleDistance
                         // 45 gives 2025. Configure keeps the distance at 300 or less, so the int
@@ -818,10 +818,8 @@ public static class ZombieMission
                             // === (1) tether: ซอมบี้หลุดไกลเกิน recycleDistance ===
                             if (recycleDistance > 0)
                             {
-                                // dx holds the squared distance, which is why it is compared with
-                                // distSq rather than recycleDistance.
-                                float dx = (Z.GetPosition() - playerPos).sqrMagnitude;
-                                if (dx > distSq)
+                                float zombieDistSq = (Z.GetPosition() - playerPos).sqrMagnitude;
+                                if (zombieDistSq > distSq)
                                 {
                                     // Zombies beyond the tether are only collected here and
                                     // unloaded after the scan, so nothing is marked while
@@ -850,7 +848,7 @@ public static class ZombieMission
                                 // speedModifier is only ever raised to 1, never lowered.
                                 if (Z.speedModifier < 1f)
                                     Z.speedModifier = 1f;
-                                reagroCount++;
+                                reaggroCount++;
                             }
                             catch (Exception)
                             {
@@ -877,7 +875,7 @@ public static class ZombieMission
                         // other threads.
                         lock (gate)
                         {
-                            lastReaggroCount = reagroCount;
+                            lastReaggroCount = reaggroCount;
                             lastRecycled = recycledCount;
                         }
                         if (recycledCount > 0)
