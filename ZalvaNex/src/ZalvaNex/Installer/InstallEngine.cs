@@ -57,7 +57,7 @@ namespace ZalvaNex.Installer
 
         /// <summary>
         /// เปิด stream ของ payload.zip:
-        /// 1) มองหา embedded LogicalResource "payload.zip"
+        /// 1) มองหา embedded resource ชื่อ "payload.zip"
         /// 2) ถ้าไม่พบ ลอง File.OpenRead(payload.zip ข้างตัวติดตั้ง)
         /// 3) ถ้าไม่พบอีก throw FileNotFoundException
         /// </summary>
@@ -66,9 +66,9 @@ namespace ZalvaNex.Installer
             var assembly = Assembly.GetExecutingAssembly();
             // The embedded resource is tried first; the side-by-side payload.zip is used only when
             // no resource with this exact name is embedded.
-            var backendStream = assembly.GetManifestResourceStream("payload.zip");
-            if (backendStream is not null)
-                return backendStream;
+            var embeddedStream = assembly.GetManifestResourceStream("payload.zip");
+            if (embeddedStream is not null)
+                return embeddedStream;
 
             var sideBySide = Path.Combine(AppContext.BaseDirectory, "payload.zip");
             if (File.Exists(sideBySide))

@@ -21,7 +21,7 @@ namespace ZalvaNex.Installer
         [JsonPropertyName("installPath")]
         public string InstallPath { get; set; } = "";
 
-        /// <summary>อ่านจาก manifestPath ถ้าอ่าน/deserialize ไม่ได้ให้คืน null</summary>
+        /// <summary>อ่าน install_manifest.json ใน installDir ถ้าอ่าน/deserialize ไม่ได้ให้คืน null</summary>
         public static InstallManifest? Load(string installDir)
         {
             var path = Path.Combine(installDir, "install_manifest.json");

@@ -62,11 +62,11 @@ public static class InstallPaths
                 }
                 // The star must sit between two separators; a star in the first or last segment is
                 // skipped silently.
-                var dirPart = p.LastIndexOf(Path.DirectorySeparatorChar, i);
-                var filePart = p.IndexOf(Path.DirectorySeparatorChar, i);
-                if (dirPart < 0 || filePart < 0) continue;
-                var parentRel = p.Substring(0, dirPart);
-                var fileName = p.Substring(filePart + 1);
+                var sepBefore = p.LastIndexOf(Path.DirectorySeparatorChar, i);
+                var sepAfter = p.IndexOf(Path.DirectorySeparatorChar, i);
+                if (sepBefore < 0 || sepAfter < 0) continue;
+                var parentRel = p.Substring(0, sepBefore);
+                var fileName = p.Substring(sepAfter + 1);
                 var parent = Path.Combine(installDir, parentRel);
                 if (!Directory.Exists(parent)) continue;
                 // Only one directory level is scanned, and only subfolders that exist now; preset
