@@ -173,7 +173,7 @@ public static class TrainerTimer
         lock (gate)
         {
             if (pending.Count == 0)
-                return string.Format("{{\"pending\":[]}}");
+                return "{\"pending\":[]}";
             var parts = new List<string>();
             DateTime now = DateTime.UtcNow;
             foreach (var kv in pending)
